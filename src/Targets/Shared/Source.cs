@@ -1,0 +1,63 @@
+using System;
+using System.IO;
+using System.Xml;
+
+using Core = VallaVio.Targets.Shared.Interfaces.ICore;
+
+namespace VallaVio.Targets.Shared
+{
+  public class Source : IDisposable
+  {
+    protected readonly Core core;
+    protected SourceFlags flags;
+    protected Stream stream;
+    protected string attachedFilePath;
+
+    protected Source(XmlElement el, Core core)
+    {
+      this.core = core;
+    }
+
+    public virtual void AttachPack(string path)
+    {
+      if (stream != null)
+        throw new InvalidOperationException("Unable to attach package after package stream is created.");
+
+      attachedFilePath = path;
+    }
+
+    public virtual bool OpenStream()
+    {
+      if (stream != null)
+        return true;
+
+      if (attachedFilePath != null)
+      {
+        stream = new FileStream(attachedFilePath, FileMode.Open, FileAccess.Read);
+        return true;
+      }
+
+      return false;
+    }
+
+    public virtual void ReopenStream()
+    {
+      try
+      {
+        stream?.Dispose();
+      }
+      catch { }
+
+      OpenStream();
+    }
+
+    public Stream Stream => stream;
+
+    public virtual void Dispose()
+    {
+      stream?.Dispose();
+    }
+
+    public SourceFlags Flags => flags;
+  }
+}

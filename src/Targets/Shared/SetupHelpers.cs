@@ -7,7 +7,6 @@ using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Text;
 using System.Xml;
-using VallaVio.Common.Functions;
 using VallaVio.Targets.Shared.Debug;
 using VallaVio.Targets.Shared.Interfaces;
 using Environment = System.Environment;

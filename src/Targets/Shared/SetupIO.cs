@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Security.AccessControl;
 using System.Security.Principal;
-using VallaVio.Common.Functions;
 using VallaVio.Targets.Shared.Core;
 using VallaVio.Targets.Shared.Debug;
 using VallaVio.Targets.Shared.Interfaces;

@@ -122,12 +122,12 @@ namespace VallaVio.Targets.Shared
     {
     }
 
-    public ActionRecord AddDirectory(string path, string tag = null, FileFlags flags = FileFlags.None)
+    public ActionRecord AddDirectory(string path, string tag = null, FileFlags flags = 0)
     {
       return AddAction(path, FileFlagsToFileLogFlags(flags) | FileLogFlags.Directory, tag);
     }
 
-    public ActionRecord AddFile(string path, long size, string tag = null, FileFlags flags = FileFlags.None)
+    public ActionRecord AddFile(string path, long size, string tag = null, FileFlags flags = 0)
     {
       return AddAction(path, FileFlagsToFileLogFlags(flags), tag, size);
     }

@@ -2,18 +2,19 @@ using System;
 using System.IO;
 using System.Xml;
 
-using Core = VallaVio.Targets.Shared.Interfaces.ICore;
+using VallaVio.Targets.Shared.Interfaces;
+using VallaVio.Targets.Shared.Templates;
 
 namespace VallaVio.Targets.Shared
 {
   public class Source : IDisposable
   {
-    protected readonly Core core;
+    protected readonly ICore core;
     protected SourceFlags flags;
     protected Stream stream;
     protected string attachedFilePath;
 
-    protected Source(XmlElement el, Core core)
+    protected Source(XmlElement el, ICore core)
     {
       this.core = core;
     }

@@ -1,15 +1,13 @@
 using System.Xml;
 using VallaVio.Targets.Shared.Interfaces;
 
-using Core = VallaVio.Targets.Shared.Interfaces.ICore;
-
 namespace VallaVio.Targets.Shared
 {
   internal class Statistics : IStatistics
   {
-    protected readonly Core core;
+    protected readonly ICore core;
 
-    public Statistics(XmlElement el, Core core)
+    public Statistics(XmlElement el, ICore core)
     {
       this.core = core;
     }

@@ -486,7 +486,7 @@ namespace VallaVio.Targets.Shared.Core
       if (setupSequence != null
           && (setupSequence.Current == SetupStage.Acquiring || setupSequence.Current == SetupStage.Action))
       {
-        ui.OnProgress(new ProgressData("Common.CancelProgress.Title"));
+        ui.OnProgress(new ProgressData("Common.CancelProgress.Title", null));
       }
     }
 
@@ -1058,7 +1058,7 @@ namespace VallaVio.Targets.Shared.Core
           core.DoAcquiring();
           // DoAcquiring can finish the setup by setting a result (cancel, failure) without
           // throwing; in that case DownloadOk is not reported.
-          if (core.Result != SetupResult.Undefined)
+          if (core.Result != SetupResult.Running)
             return SetupStage.Finish;
 
           core.DoStatisticsEvent(StatisticsEvent.DownloadOk);
@@ -1123,7 +1123,7 @@ namespace VallaVio.Targets.Shared.Core
 
           // Only an undefined result becomes Success; a cancel or failure set while the script ran
           // is kept as it is.
-          if (core.Result == SetupResult.Undefined)
+          if (core.Result == SetupResult.Running)
           {
             core.DoStatisticsEvent(StatisticsEvent.SetupOk);
             core.Result = SetupResult.Success;

@@ -1,8 +1,6 @@
 using System.Xml;
 using VallaVio.Targets.Shared.Interfaces;
 
-using Core = VallaVio.Targets.Shared.Interfaces.ICore;
-
 namespace VallaVio.Targets.Shared.Templates
 {
   internal abstract class PostTask : ConditionalEntity, IPostTask
@@ -11,9 +9,9 @@ namespace VallaVio.Targets.Shared.Templates
     {
     }
 
-    public abstract void Execute(Core core);
+    public abstract void Execute(ICore core);
 
-    public virtual bool ShouldExecute(Core core)
+    public virtual bool ShouldExecute(ICore core)
     {
       return CheckConditions(core);
     }

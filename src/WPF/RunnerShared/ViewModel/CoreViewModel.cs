@@ -331,7 +331,7 @@ namespace VallaVio.WPF.RunnerShared.ViewModel
 
     public string TargetDir
     {
-      get => core.GetVariable("~targetDir");
+      get => core.GetVariable("~targetDir", null);
       set
       {
         core.SetVariable("~targetDir", value);
@@ -351,11 +351,11 @@ namespace VallaVio.WPF.RunnerShared.ViewModel
 
     public string this[string name]
     {
-      get => core.GetVariable(name);
+      get => core.GetVariable(name, null);
       set => core.SetVariable(name, value);
     }
 
-    public string SetupFailureDescription => core.GetVariable("~failDesc");
+    public string SetupFailureDescription => core.GetVariable("~failDesc", null);
 
     public string FinishDescription => core.Result switch
     {
@@ -380,7 +380,7 @@ namespace VallaVio.WPF.RunnerShared.ViewModel
         {
           SetupResult.Success => StringIdConsts.HeaderSuccess,
           SetupResult.Cancel or SetupResult.NotNeeded => StringIdConsts.HeaderCancel,
-          SetupResult.Running => stage <= SetupStage.Setup ? StringIdConsts.HeaderWelcome :StringIdConsts.HeaderAction,
+          SetupResult.Running => stage <= SetupStage.Configuration ? StringIdConsts.HeaderWelcome :StringIdConsts.HeaderAction,
           _ => StringIdConsts.HeaderFailure,
         };
 
@@ -403,7 +403,7 @@ namespace VallaVio.WPF.RunnerShared.ViewModel
     public bool QueryClose()
     {
       // asking only when active
-      if (core.Result != SetupResult.None) return true;
+      if (core.Result != SetupResult.Running) return true;
 
       // A cancel is already under way, so the window stays open and the question is not asked
       // again.
@@ -552,7 +552,7 @@ namespace VallaVio.WPF.RunnerShared.ViewModel
         okButtonText = core.Strings.GetString(StringIdConsts.MessageButtonOk);
       }
 
-      MyMessageBoxModel model = new MyMessageBoxModel(Window, title, text, icon, okButtonText, null);
+      MyMessageBoxModel model = new MyMessageBoxModel(Window, title, text, icon, okButtonText, null, -1);
       Application.Current.Dispatcher.Invoke((Action<MyMessageBoxModel>) (m => m.Show()), model);
     }
 
@@ -572,7 +572,7 @@ namespace VallaVio.WPF.RunnerShared.ViewModel
         cancelButtonText = core.Strings.GetString(StringIdConsts.MessageButtonNo);
       }
 
-      MyMessageBoxModel model = new MyMessageBoxModel(Window, title, text, icon, okButtonText, cancelButtonText);
+      MyMessageBoxModel model = new MyMessageBoxModel(Window, title, text, icon, okButtonText, cancelButtonText, focusedButton);
       return Application.Current.Dispatcher.Invoke(() => model.Show());
     }
 
@@ -600,7 +600,7 @@ namespace VallaVio.WPF.RunnerShared.ViewModel
 
       MyMessageBoxModel model = new MyMessageBoxModel(window, core.Strings.GetString(StringIdConsts.ErrorTitle),
         core.Strings.GetString(textId, new Local(StringIdConsts.ErrorMessageArg, message)), MessageBoxIcon.Error,
-        core.Strings.GetString(StringIdConsts.MessageButtonRetry), core.Strings.GetString(StringIdConsts.MessageButtonCancel));
+        core.Strings.GetString(StringIdConsts.MessageButtonRetry), core.Strings.GetString(StringIdConsts.MessageButtonCancel), -1);
 
       TaskbarState = TaskbarItemProgressState.Error;
       TaskbarProgressValue = 1;

@@ -195,14 +195,15 @@ namespace VallaVio.Targets.Shared
     }
 
     /// <summary>
-    /// This is a plain prefix test on the string, so "C:\Windows2" also counts as lying under
+    /// True when target is root or lies under it, so "C:\Windows2" does not count as lying under
     /// "C:\Windows".
     /// </summary>
     public static bool CompareDirectoryRoot(string target, string root)
     {
-      return target.TrimEnd(Path.DirectorySeparatorChar).StartsWith(
-        root.TrimEnd(Path.DirectorySeparatorChar), StringComparison.InvariantCultureIgnoreCase
-        );
+      target = target.TrimEnd(Path.DirectorySeparatorChar);
+      root = root.TrimEnd(Path.DirectorySeparatorChar);
+      return target.StartsWith(root, StringComparison.InvariantCultureIgnoreCase)
+             && (target.Length == root.Length || target[root.Length] == Path.DirectorySeparatorChar);
     }
 
     /// <summary>

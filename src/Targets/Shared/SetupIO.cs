@@ -68,6 +68,11 @@ namespace VallaVio.Targets.Shared
       {
         return false;
       }
+      catch (PlatformNotSupportedException)
+      {
+        // No Windows ACLs on this platform (Mono), so nothing restricts the folder here.
+        return true;
+      }
 
       // get rules than can be asserted to the current user
       AuthorizationRuleCollection acl = ds.GetAccessRules(true, true, typeof(SecurityIdentifier));
@@ -261,7 +266,7 @@ namespace VallaVio.Targets.Shared
     /// <summary>
     /// Yields, from shallowest to deepest, the folders of path that must be created. Once one
     /// folder is missing every deeper one is yielded without checking. Paths under 3 characters
-    /// yield nothing, and a drive root such as "C:\" is skipped.
+    /// yield nothing, and a root such as "C:\" or "/" is skipped.
     /// </summary>
     internal static IEnumerable<string> GetDirsToCreate(string path, Func<string, bool> checkFunc)
     {
@@ -275,6 +280,8 @@ namespace VallaVio.Targets.Shared
         if (path[2] == '\\' || path[2] == '/')
           i = 3;
       }
+      else if (path[0] == '/')
+        i = 1;
 
       bool foundMissing = false;
       while (i < path.Length)

@@ -41,7 +41,7 @@ namespace VallaVio.Targets.Shared
         return "Directory";
       }
 
-      private ActionRecord Move(string path)
+      internal ActionRecord Move(string path)
       {
         return new ActionRecord(path, Flags, Tag, Size);
       }
@@ -118,8 +118,22 @@ namespace VallaVio.Targets.Shared
       }
     }
 
+    /// <summary>
+    /// The record of source, and those of everything under it when it is a directory, take the
+    /// new path.
+    /// </summary>
     public void Move(string source, string target)
     {
+      lock (lockObject)
+      {
+        string root = source.TrimEnd(System.IO.Path.DirectorySeparatorChar);
+        for (int i = 0; i < actions.Count; i++)
+          if (SetupHelpers.CompareDirectoryRoot(actions[i].Path, root))
+          {
+            hasChanged = true;
+            actions[i] = actions[i].Move(target + actions[i].Path.TrimEnd(System.IO.Path.DirectorySeparatorChar).Substring(root.Length));
+          }
+      }
     }
 
     public ActionRecord AddDirectory(string path, string tag = null, FileFlags flags = 0)

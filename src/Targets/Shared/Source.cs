@@ -49,6 +49,8 @@ namespace VallaVio.Targets.Shared
       }
       catch { }
 
+      stream = null;
+
       OpenStream();
     }
 

@@ -1,20 +1,38 @@
+using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Threading;
 using System.Xml;
+using VallaVio.Targets.Shared;
+using VallaVio.Targets.Shared.Interfaces;
 using Xunit;
 
 namespace VallaVio.Tests
 {
+  /// <summary>
+  /// The jobs, each run end to end as the silent start runs it.
+  /// </summary>
   public class InstallTests
   {
+    private const string Logged = "flags=\"AddToLogs\"";
+
+    private static XmlDocument LoadLog(Sandbox box)
+    {
+      var log = new XmlDocument();
+      log.Load(box.LogFile);
+      return log;
+    }
+
     [Fact]
     public void SilentInstallExtractsTheFilesWhoseConditionHoldsAndSavesTheLog()
     {
       using (var box = new Sandbox())
       {
         box.MakePack(Sandbox.Extract,
-          ("a.txt", "alpha", "output=\"${~targetDir}/a.txt\" flags=\"AddToLogs\""),
-          ("sub/b.txt", "beta", "output=\"${~targetDir}/sub/b.txt\" flags=\"AddToLogs\""),
+          ("a.txt", "alpha", "output=\"${~targetDir}/a.txt\" " + Logged),
+          ("sub/b.txt", "beta", "output=\"${~targetDir}/sub/b.txt\" " + Logged),
           ("c.txt", "gamma", "output=\"${~targetDir}/c.txt\" condition=\"withC\""),
           ("readme.txt", "not installed", ""));
 
@@ -22,14 +40,236 @@ namespace VallaVio.Tests
 
         Assert.Equal("alpha", File.ReadAllText(box.File("a.txt")));
         Assert.Equal("beta", File.ReadAllText(box.File("sub/b.txt")));
-        Assert.False(File.Exists(box.File("c.txt")));
         Assert.Equal(new[] { "a.txt", "sub" }, Directory.GetFileSystemEntries(box.TargetDir).Select(Path.GetFileName).OrderBy(n => n));
 
-        var log = new XmlDocument();
-        log.Load(box.LogFile);
+        XmlDocument log = LoadLog(box);
         Assert.Equal("1.0.0", log.DocumentElement.GetAttribute("version"));
         Assert.NotNull(log.SelectSingleNode("//record[@path='" + box.File("sub/b.txt") + "']"));
         Assert.Equal(box.TargetArg, log.SelectSingleNode("//variable[@name='~targetDir']").InnerText);
+      }
+    }
+
+    [Fact]
+    public void SecondStartIsNotNeededUnlessTheVersionCheckIsIgnored()
+    {
+      using (var box = new Sandbox())
+      {
+        box.MakePack(Sandbox.Extract, ("a.txt", "alpha", "output=\"${~targetDir}/a.txt\" " + Logged));
+        Assert.Equal(0, box.Install());
+
+        ICore second = null;
+        Assert.Equal(SetupTarget.EXIT_NOT_NEEDED, box.Install(core => second = core));
+        Assert.Equal("1.0.0", second.GetVariable(Variables.VAR_INSTALLED_VERSION, null));
+
+        Assert.Equal(0, box.Install(null, "--ignoreVersionCheck", "True"));
+      }
+    }
+
+    [Fact]
+    public void TargetFolderThatIsAFileCancels()
+    {
+      using (var box = new Sandbox())
+      {
+        box.MakePack(Sandbox.Extract, ("a.txt", "alpha", "output=\"${~targetDir}/a.txt\""));
+        File.WriteAllText(box.TargetDir, "a file");
+
+        Assert.Equal(SetupTarget.EXIT_CANCEL, box.Install());
+        Assert.Equal("a file", File.ReadAllText(box.TargetDir));
+      }
+    }
+
+    [Fact]
+    public void FileHeldOpenByAnotherProcessCancels()
+    {
+      using (var box = new Sandbox())
+      {
+        box.MakePack(Sandbox.Extract, ("a.txt", "new", "output=\"${~targetDir}/a.txt\""));
+        Directory.CreateDirectory(box.TargetDir);
+        File.WriteAllText(box.File("a.txt"), "old");
+
+        var start = new ProcessStartInfo("bash", "-c 'exec 3<a.txt; echo open; exec sleep 30'")
+        {
+          WorkingDirectory = box.TargetDir, UseShellExecute = false, RedirectStandardOutput = true
+        };
+        using (Process holder = Process.Start(start))
+        {
+          try
+          {
+            Assert.Equal("open", holder.StandardOutput.ReadLine());
+
+            Assert.Equal(SetupTarget.EXIT_CANCEL, box.Install());
+            Assert.Equal("old", File.ReadAllText(box.File("a.txt")));
+          }
+          finally
+          {
+            holder.Kill();
+          }
+        }
+      }
+    }
+
+    [Fact]
+    public void FailedExtractionRollsBackAndFails()
+    {
+      using (var box = new Sandbox())
+      {
+        box.MakePack(Sandbox.Extract,
+          ("a.txt", "alpha", "output=\"${~targetDir}/new/a.txt\" " + Logged),
+          ("b.txt", "beta", "output=\"${~targetDir}/blocker/b.txt\" " + Logged));
+        Directory.CreateDirectory(box.TargetDir);
+        File.WriteAllText(box.File("blocker"), "a file where a folder should be");
+
+        ICore run = null;
+        Assert.Equal(SetupTarget.EXIT_FAILURE, box.Install(core => run = core));
+
+        Assert.NotEmpty(run.GetVariable(Variables.VAR_SETUP_FAIL_DESC, ""));
+        Assert.Equal(new[] { box.File("blocker") }, Directory.GetFileSystemEntries(box.TargetDir));
+        Assert.False(File.Exists(box.LogFile));
+      }
+    }
+
+    [Fact]
+    public void DownloadedPackIsAttachedInstalledAndRemoved()
+    {
+      using (var box = new Sandbox())
+      using (var server = new HttpListener())
+      {
+        int port = 20000 + new Random().Next(20000);
+        server.Prefixes.Add("http://127.0.0.1:" + port + "/");
+        server.Start();
+        byte[] pack = File.ReadAllBytes(box.MakePack(Sandbox.Extract, ("a.txt", "alpha", "output=\"${~targetDir}/a.txt\"")));
+        File.Delete(box.Pack);
+        var serving = new Thread(() =>
+        {
+          for (int i = 0; i < 2; i++)
+          {
+            HttpListenerContext context = server.GetContext();
+            context.Response.StatusCode = context.Request.Url.AbsolutePath == "/Setup.pack" ? 200 : 404;
+            if (context.Response.StatusCode == 200)
+            {
+              context.Response.ContentLength64 = pack.Length;
+              context.Response.OutputStream.Write(pack, 0, pack.Length);
+            }
+            context.Response.Close();
+          }
+        });
+        serving.Start();
+
+        string download = Path.Combine(box.Dir, "download.pack");
+        Assert.Equal(0, box.Run(core => core.AddToDownload(
+          new UrlToDownload("http://127.0.0.1:" + port + "/Setup.pack", download) { Flags = FileFlags.AttachPack })));
+        Assert.Equal("alpha", File.ReadAllText(box.File("a.txt")));
+        Assert.False(File.Exists(download));
+
+        Assert.Equal(SetupTarget.EXIT_FAILURE, box.Run(core => core.AddToDownload(
+          new UrlToDownload("http://127.0.0.1:" + port + "/missing.pack", download) { Flags = FileFlags.AttachPack }),
+          "--ignoreVersionCheck", "True"));
+        serving.Join();
+      }
+    }
+
+    [Fact]
+    public void PreTasksRunFirstAndPostTasksOnlyAfterSuccess()
+    {
+      using (var box = new Sandbox())
+      {
+        box.MakePack(Sandbox.Extract, ("a.txt", "alpha", "output=\"${~targetDir}/a.txt\""));
+        box.EditSettings(settings =>
+        {
+          XmlElement pre = settings.AddElement("preTasks");
+          foreach (string id in new[] { "check", "skipped", "always" })
+          {
+            XmlElement task = pre.AddElement("task");
+            task.SetAttribute("_className", typeof(RecordingPreTask).FullName);
+            task.SetAttribute("id", id);
+          }
+          ((XmlElement) pre.LastChild).SetAttribute("settings", "ExecuteOnFailedDependency");
+
+          XmlElement post = settings.AddElement("postTasks").AddElement("task");
+          post.SetAttribute("_className", typeof(RecordingPostTask).FullName);
+          post.SetAttribute("id", "post");
+        });
+
+        TestTasks.Ran.Clear();
+        Assert.Equal(0, box.Install());
+        Assert.Equal(new[] { "check", "skipped", "always", "post" }, TestTasks.Ran);
+        Assert.True(File.Exists(box.File("a.txt")));
+
+        // A failed dependency stops the setup; later pre tasks run only where they ask to.
+        TestTasks.Ran.Clear();
+        ICore run = null;
+        Assert.Equal(SetupTarget.EXIT_FAILURE, box.Install(core => run = core, "--failDependency", "check", "--ignoreVersionCheck", "True"));
+        Assert.Equal(new[] { "check", "always" }, TestTasks.Ran);
+        Assert.Equal(SetupResult.DependenciesFailed, run.Result);
+        Assert.Equal("Runtime", run.GetFailedDependencies().Single().Title);
+      }
+    }
+
+    [Fact]
+    public void StartOptionsWriteTheLogAndWaitForTheProcess()
+    {
+      using (var box = new Sandbox())
+      using (Process sleeper = Process.Start("sleep", "2"))
+      {
+        box.MakePack(Sandbox.Extract, ("a.txt", "alpha", "output=\"${~targetDir}/a.txt\""));
+        string logDir = Path.GetDirectoryName(Sandbox.Runner.Location);
+        foreach (string old in Directory.GetFiles(logDir, "Install_*.log"))
+          File.Delete(old);
+
+        try
+        {
+          Assert.Equal(0, box.Install(null, "/dlog", "--pid", sleeper.Id.ToString()));
+          Assert.True(sleeper.HasExited);
+
+          string log = File.ReadAllText(Directory.GetFiles(logDir, "Install_*.log").Single());
+          Assert.Contains("Setup stage switch: Finish", log);
+        }
+        finally
+        {
+          foreach (TextWriterTraceListener listener in Trace.Listeners.OfType<TextWriterTraceListener>().ToList())
+          {
+            Trace.Listeners.Remove(listener);
+            listener.Dispose();
+          }
+        }
+      }
+    }
+
+    [Fact]
+    public void MovedFileIsFollowedByTheLog()
+    {
+      using (var box = new Sandbox())
+      {
+        box.MakePack(Sandbox.Extract + "<task _className=\"" + typeof(RecordingTask).FullName +
+                     "\" from=\"${~targetDir}/a.txt\" to=\"${~targetDir}/moved.txt\" />",
+          ("a.txt", "alpha", "output=\"${~targetDir}/a.txt\" " + Logged));
+
+        Assert.Equal(0, box.Install());
+
+        XmlDocument log = LoadLog(box);
+        Assert.NotNull(log.SelectSingleNode("//record[@path='" + box.File("moved.txt") + "']"));
+        Assert.Null(log.SelectSingleNode("//record[@path='" + box.File("a.txt") + "']"));
+      }
+    }
+
+    [Fact]
+    public void NativeLibraryIsLoadedAndDeletedAtShutdown()
+    {
+      using (var box = new Sandbox())
+      {
+        box.MakePack(Sandbox.Extract);
+        string lib = Path.Combine(Path.GetDirectoryName(typeof(SetupTarget).Assembly.Location), "libwinapi.so");
+        string deployed = Path.Combine(Path.GetTempPath(), box.Dir.Substring(Path.GetTempPath().Length) + ".so");
+        bool loaded = false;
+
+        Assert.Equal(0, box.Install(core =>
+        {
+          core.PreloadNativeLibFile(new NativeLibsSettings(Path.GetFileName(deployed), lib, lib));
+          loaded = File.ReadAllText("/proc/self/maps").Contains(deployed);
+        }));
+
+        Assert.True(loaded);
+        Assert.False(File.Exists(deployed));
       }
     }
   }

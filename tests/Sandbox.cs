@@ -36,6 +36,33 @@ namespace VallaVio.Tests
       Directory.CreateDirectory(Dir);
     }
 
+    /// <summary>
+    /// Serves the shipped settings as edit changes them, and the other resources as they are.
+    /// </summary>
+    public void EditSettings(Action<XmlElement> edit)
+    {
+      XmlDocument doc = ShippedSettings();
+      edit(doc.DocumentElement);
+      Assembly = new EditedRunner(Encoding.UTF8.GetBytes(doc.OuterXml));
+    }
+
+    private sealed class EditedRunner : Assembly
+    {
+      private readonly byte[] settings;
+
+      public EditedRunner(byte[] settings)
+      {
+        this.settings = settings;
+      }
+
+      public override Stream GetManifestResourceStream(string name) =>
+        name == "VallaVio.Settings.xml" ? new MemoryStream(settings) : Runner.GetManifestResourceStream(name);
+
+      public override string Location => Runner.Location;
+
+      public override AssemblyName GetName() => Runner.GetName();
+    }
+
     public static XmlDocument ShippedSettings()
     {
       var doc = new XmlDocument();

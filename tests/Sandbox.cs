@@ -106,9 +106,14 @@ namespace VallaVio.Tests
     /// </summary>
     public int Install(Action<ICore> caller = null, params string[] args)
     {
+      return Install(new WatchedUI(), caller, args);
+    }
+
+    public int Install(WatchedUI ui, Action<ICore> caller = null, params string[] args)
+    {
       var all = new List<string> { "/attach", "Setup.pack" };
       all.AddRange(args);
-      return Run(caller, all.ToArray());
+      return Run(ui, caller, all.ToArray());
     }
 
     /// <summary>
@@ -116,6 +121,11 @@ namespace VallaVio.Tests
     /// and the package relative to the sandbox, which is the current folder during the run.
     /// </summary>
     public int Run(Action<ICore> caller, params string[] args)
+    {
+      return Run(new WatchedUI(), caller, args);
+    }
+
+    public int Run(WatchedUI ui, Action<ICore> caller, params string[] args)
     {
       var all = new List<string>
       {
@@ -127,12 +137,11 @@ namespace VallaVio.Tests
       SetupTarget.SETUP_ASSEMBLY = Assembly;
       string currentDir = Environment.CurrentDirectory;
       Environment.CurrentDirectory = Dir;
-      var ui = new SilentUI();
       try
       {
         ICore core = SetupTarget.CreateCore(ui, all.ToArray());
         caller?.Invoke(core);
-        return ui.Run();
+        return ui.Silent.Run();
       }
       finally
       {

@@ -423,19 +423,21 @@ namespace VallaVio.Targets.Shared
               logical_operator = lazy_logical_operator;
 
             lazy_logical_operator = (LogicalOperator)(-1);
-            // Short-circuit: once the result is fixed, the rest up to the next ')' is skipped and
-            // that ')' is consumed. Since the scan does not count nesting, inner parentheses end
-            // the skip early.
+            // Short-circuit: once the result is fixed, the rest of this group is skipped up to the
+            // ')' that closes it, which is left to the caller, or to the end of input. Nested
+            // groups are passed over whole.
             args_accumulator = controller.EvaluateLazy(args_accumulator, logical_operator, out bool lazy);
             if (lazy)
             {
               state = ParserState.Done;
 
-              while (i < value.Length && value[i] != ')')
-                i++;
-
-              if (i < value.Length)
-                i++;
+              for (int depth = 0; i < value.Length && (value[i] != ')' || depth > 0); i++)
+              {
+                if (value[i] == '(')
+                  depth++;
+                else if (value[i] == ')')
+                  depth--;
+              }
             }
             else
               state = ParserState.ExpectArgument;

@@ -200,9 +200,7 @@ namespace VallaVio.Targets.Shared
 
     public static string RemoveValueExact(string str, string value)
     {
-      // The split items are already unescaped, while value is escaped here, so a value that holds
-      // ';' is compared in a different form from the items.
-      value = NormalizeValue(value);
+      // The split items are already unescaped, so value is compared as it is.
       List<string> strings = new List<string>(SplitValues(str));
 
       for (int i = 0; i < strings.Count; i++)
@@ -217,7 +215,6 @@ namespace VallaVio.Targets.Shared
 
     public static string RemoveAllValues(string str, string value)
     {
-      value = NormalizeValue(value);
       List<string> strings = new List<string>(SplitValues(str));
 
       for (int i = 0; i < strings.Count; i++)

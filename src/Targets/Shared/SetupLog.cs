@@ -131,7 +131,7 @@ namespace VallaVio.Targets.Shared
           if (SetupHelpers.CompareDirectoryRoot(actions[i].Path, root))
           {
             hasChanged = true;
-            actions[i] = actions[i].Move(target + actions[i].Path.TrimEnd(System.IO.Path.DirectorySeparatorChar).Substring(root.Length));
+            actions[i] = actions[i].Move(target + actions[i].Path.Substring(root.Length));
           }
       }
     }

@@ -24,7 +24,7 @@ namespace VallaVio.Targets.Shared
       var doc = new XmlDocument();
       XmlElement root = doc.CreateElement("setupLog");
       doc.AppendChild(root);
-      root.SetAttribute("version", core.GetVariable(Variables.VAR_VERSION, "", false));
+      root.SetAttribute("version", core.GetVariable(Variables.VAR_VERSION, ""));
 
       XmlElement vars = root.AddElement("variables");
       foreach (string name in variables)

@@ -1,7 +1,7 @@
 /*
  * Stand-in for the Windows DLLs that the engine calls (rstrtmgr.dll, Shlwapi.dll, Shell32.dll,
  * kernel32.dll), for running it under Mono on Linux. Mono reaches it through the dllmap in
- * VallaVio.Targets.Shared.dll.config. Only the members the engine calls are here:
+ * InstallerRunner.exe.config. Only the members the engine calls are here:
  *   Restart Manager: RmStartSession, RmRegisterResources, RmGetList, RmEndSession - the processes
  *     that hold a registered file open, read from /proc/<pid>/fd.
  *   Shlwapi: StrFormatByteSize ("532 bytes", "1.50 MB"), PathMatchSpec ('*' and '?', no case).

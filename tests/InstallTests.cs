@@ -169,39 +169,46 @@ namespace VallaVio.Tests
     }
 
     [Fact]
-    public void PreTasksRunFirstAndPostTasksOnlyAfterSuccess()
+    public void MissingDependencyStopsTheSetupAndThePostTaskRunsOnlyAfterSuccess()
     {
       using (var box = new Sandbox())
       {
         box.MakePack(Sandbox.Extract, ("a.txt", "alpha", "output=\"${~targetDir}/a.txt\""));
+        string runtime = Path.Combine(box.Dir, "runtime");
+        string ran = Path.Combine(box.Dir, "ran.txt");
+        File.WriteAllText(Path.Combine(box.Dir, "post.sh"), "echo \"$1\" >> '" + ran + "'\n");
         box.EditSettings(settings =>
         {
           XmlElement pre = settings.AddElement("preTasks");
-          foreach (string id in new[] { "check", "skipped", "always" })
+          foreach (string title in new[] { "Runtime", "Skipped", "Always" })
           {
             XmlElement task = pre.AddElement("task");
-            task.SetAttribute("_className", typeof(RecordingPreTask).FullName);
-            task.SetAttribute("id", id);
+            task.SetAttribute("_className", typeof(DependencyPreTask).FullName);
+            task.SetAttribute("title", title);
+            task.SetAttribute("path", runtime);
           }
           ((XmlElement) pre.LastChild).SetAttribute("settings", "ExecuteOnFailedDependency");
 
           XmlElement post = settings.AddElement("postTasks").AddElement("task");
-          post.SetAttribute("_className", typeof(RecordingPostTask).FullName);
-          post.SetAttribute("id", "post");
+          post.SetAttribute("_className", typeof(RunPostTask).FullName);
+          post.SetAttribute("path", "/bin/sh");
+          post.SetAttribute("args", "post.sh ${run}");
+          post.SetAttribute("condition", "runApp");
         });
 
-        TestTasks.Ran.Clear();
-        Assert.Equal(0, box.Install());
-        Assert.Equal(new[] { "check", "skipped", "always", "post" }, TestTasks.Ran);
-        Assert.True(File.Exists(box.File("a.txt")));
-
-        // A failed dependency stops the setup; later pre tasks run only where they ask to.
-        TestTasks.Ran.Clear();
+        // After a failed dependency the later pre tasks run only where their settings ask to.
         ICore run = null;
-        Assert.Equal(SetupTarget.EXIT_FAILURE, box.Install(core => run = core, "--failDependency", "check", "--ignoreVersionCheck", "True"));
-        Assert.Equal(new[] { "check", "always" }, TestTasks.Ran);
+        Assert.Equal(SetupTarget.EXIT_FAILURE, box.Install(core => run = core, "--runApp", "--run", "failed"));
         Assert.Equal(SetupResult.DependenciesFailed, run.Result);
-        Assert.Equal("Runtime", run.GetFailedDependencies().Single().Title);
+        Assert.Equal(new[] { "Runtime", "Always" }, run.GetFailedDependencies().Select(d => d.Title));
+        Assert.False(Directory.Exists(box.TargetDir));
+
+        Directory.CreateDirectory(runtime);
+        Assert.Equal(0, box.Install(null, "--runApp", "--run", "installed"));
+        Assert.True(File.Exists(box.File("a.txt")));
+        for (int i = 0; i < 100 && !File.Exists(ran); i++)
+          Thread.Sleep(100);
+        Assert.Equal("installed\n", File.ReadAllText(ran));
       }
     }
 

@@ -141,14 +141,16 @@ namespace VallaVio.Tests
         File.Delete(box.Pack);
         var serving = new Thread(() =>
         {
-          for (int i = 0; i < 2; i++)
+          for (int i = 0; i < 3; i++)
           {
             HttpListenerContext context = server.GetContext();
-            context.Response.StatusCode = context.Request.Url.AbsolutePath == "/Setup.pack" ? 200 : 404;
-            if (context.Response.StatusCode == 200)
+            byte[] body = context.Request.Url.AbsolutePath == "/Setup.pack" ? pack
+              : context.Request.Url.AbsolutePath == "/extra.txt" ? new byte[] { (byte) 'x' } : null;
+            context.Response.StatusCode = body != null ? 200 : 404;
+            if (body != null)
             {
-              context.Response.ContentLength64 = pack.Length;
-              context.Response.OutputStream.Write(pack, 0, pack.Length);
+              context.Response.ContentLength64 = body.Length;
+              context.Response.OutputStream.Write(body, 0, body.Length);
             }
             context.Response.Close();
           }
@@ -156,9 +158,15 @@ namespace VallaVio.Tests
         serving.Start();
 
         string download = Path.Combine(box.Dir, "download.pack");
-        Assert.Equal(0, box.Run(core => core.AddToDownload(
-          new UrlToDownload("http://127.0.0.1:" + port + "/Setup.pack", download) { Flags = FileFlags.AttachPack })));
+        Assert.Equal(0, box.Run(core =>
+        {
+          core.AddToDownload(new UrlToDownload("http://127.0.0.1:" + port + "/Setup.pack", download) { Flags = FileFlags.AttachPack });
+          // Into the install folder, which does not exist yet: it is created and logged.
+          core.AddToDownload(new UrlToDownload("http://127.0.0.1:" + port + "/extra.txt", "${~targetDir}/extra.txt") { Flags = FileFlags.AddToLogs });
+        }));
         Assert.Equal("alpha", File.ReadAllText(box.File("a.txt")));
+        Assert.Equal("x", File.ReadAllText(box.File("extra.txt")));
+        Assert.NotNull(LoadLog(box).SelectSingleNode("//record[@path='" + box.TargetDir + "']"));
         Assert.False(File.Exists(download));
 
         Assert.Equal(SetupTarget.EXIT_FAILURE, box.Run(core => core.AddToDownload(

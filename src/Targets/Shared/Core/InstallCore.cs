@@ -113,6 +113,7 @@ namespace VallaVio.Targets.Shared.Core
 
         string path = TranslateString(url.Filename);
         SetupTarget.Log("Downloading {0} to {1}", url.Url, path);
+        IO.CreateDirectory(Path.GetDirectoryName(path), url.Flags);
 
         using (Stream stream = new FileStream(path, FileMode.Create))
         {

@@ -36,8 +36,8 @@ namespace VallaVio.WPF.RunnerShared.ViewModel
     /// </summary>
     int busyCounter;
     /// <summary>
-    /// Wakes a worker that is waiting after a Retry stage. It is reset at the top of every loop
-    /// pass so an old signal cannot skip the next wait.
+    /// Wakes a worker that is waiting after a Retry stage. It is reset after every stage runs so
+    /// an old signal cannot skip the next wait.
     /// </summary>
     ManualResetEventSlim goCycleEvent = new ManualResetEventSlim(false);
     readonly List<SwitchTask> preSwitches = new List<SwitchTask>();
@@ -153,10 +153,11 @@ namespace VallaVio.WPF.RunnerShared.ViewModel
     /// </summary>
     public void GoCycle()
     {
-      if (busyCounter > 0)
-        goCycleEvent.Set();
-      else
-        ThreadPool.QueueUserWorkItem(GoCycle);
+      lock (goCycleEvent)
+        if (busyCounter > 0)
+          goCycleEvent.Set();
+        else
+          ThreadPool.QueueUserWorkItem(GoCycle);
     }
 
     void GoCycle(object a)
@@ -169,8 +170,6 @@ namespace VallaVio.WPF.RunnerShared.ViewModel
 
       while (true)
       {
-        goCycleEvent.Reset();
-
         // When the sequence has no more stages, the window is closed on the UI thread.
         if (!setupSequence.MoveNext())
         {
@@ -179,6 +178,8 @@ namespace VallaVio.WPF.RunnerShared.ViewModel
         }
 
         stage = setupSequence.Current;
+        // A signal sent while the stage ran, as a cancel sends one, is dropped.
+        goCycleEvent.Reset();
 
         // Stop parks the sequence until the next GoCycle(). Retry waits up to 2500 ms, or less if
         // signalled, and then moves on to the next stage as well. Continue moves on at once.
@@ -190,7 +191,11 @@ namespace VallaVio.WPF.RunnerShared.ViewModel
           goCycleEvent.Wait(2500);
       }
 
-      Interlocked.Decrement(ref busyCounter);
+      // Under GoCycle()'s lock, so a signal sent after the stage ran and before the count drops
+      // starts a new worker instead of being lost.
+      lock (goCycleEvent)
+        if (Interlocked.Decrement(ref busyCounter) == 0 && goCycleEvent.IsSet)
+          ThreadPool.QueueUserWorkItem(GoCycle);
     }
 
     protected virtual void OnStageLeft()
@@ -284,7 +289,10 @@ namespace VallaVio.WPF.RunnerShared.ViewModel
 
       // remove apps that has been closed
       foreach (var model in toRemove)
+      {
         processesToClose.Remove(model);
+        processesCache.Remove(model.Pid);
+      }
     }
 
     public ICore Core => core;

@@ -64,10 +64,13 @@ namespace VallaVio.Tests
     [Theory]
     [InlineData("(f & t)|t", true)]
     [InlineData("(t | f)&f", false)]
-    [InlineData("(f & (t) | t)", false)]
+    [InlineData("(f & (t) | t)", true)]
     [InlineData("(f & (t | t)) | t", true)]
-    [InlineData("f & t | t", false)]
-    public void ShortCircuitSkipsToTheEndOfItsOwnGroup(string expression, bool expected)
+    [InlineData("f & t | t", true)]
+    [InlineData("t | f & f", false)]
+    [InlineData("f & s = 'a|b)' | t", true)]
+    [InlineData("f & (s = ')') ^ t", true)]
+    public void ShortCircuitSkipsOnlyTheNextOperandOfItsOwnGroup(string expression, bool expected)
     {
       Assert.Equal(expected, Evaluate(expression));
     }

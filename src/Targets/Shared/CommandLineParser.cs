@@ -46,9 +46,9 @@ namespace VallaVio.Targets.Shared
         if (lastArgName != null)
         {
           if (newArg != null || newVar != null)
-            args.Add(lastArgName, null);
+            args[lastArgName] = null;
           else
-            args.Add(lastArgName, commandline[i]);
+            args[lastArgName] = commandline[i];
         }
 
         lastArgName = newArg;
@@ -59,7 +59,7 @@ namespace VallaVio.Targets.Shared
         variables[lastVarName] = "True";
 
       if (lastArgName != null)
-        args.Add(lastArgName, null);
+        args[lastArgName] = null;
     }
 
     public void ApplyVariables(IVariableTranslator vars)

@@ -320,8 +320,8 @@ namespace VallaVio.Targets.Shared
               // A leading '!' applies to the next operand or parenthesised group, and a negated
               // token is always treated as a unary test.
               logical_not = value[i] == '!';
-              if (logical_not)
-                i++;
+              if (logical_not && ++i >= value.Length)
+                throw new EvaluatorException("Argument expected, but end-of-line found", value, i);
 
               if (value[i] == '(')
               {
@@ -423,20 +423,26 @@ namespace VallaVio.Targets.Shared
               logical_operator = lazy_logical_operator;
 
             lazy_logical_operator = (LogicalOperator)(-1);
-            // Short-circuit: once the result is fixed, the rest of this group is skipped up to the
-            // ')' that closes it, which is left to the caller, or to the end of input. Nested
-            // groups are passed over whole.
+            // Short-circuit: operators apply left to right, so a fixed result only skips the next
+            // operand, up to the next logical operator, the ')' that closes this group or the end
+            // of input. Nested groups and quoted tokens are passed over whole.
             args_accumulator = controller.EvaluateLazy(args_accumulator, logical_operator, out bool lazy);
             if (lazy)
             {
-              state = ParserState.Done;
+              state = ParserState.ExpectLogicalOperator;
 
-              for (int depth = 0; i < value.Length && (value[i] != ')' || depth > 0); i++)
+              for (int depth = 0; i < value.Length && (depth > 0 || (value[i] != ')' && value[i] != '&' && value[i] != '|' && value[i] != '^')); i++)
               {
                 if (value[i] == '(')
                   depth++;
                 else if (value[i] == ')')
                   depth--;
+                else if (value[i] == '\'' || value[i] == '\"')
+                {
+                  // GetToken stops past the closing quote; the step back leaves it to the loop.
+                  GetToken(value, ref i, out _);
+                  i--;
+                }
               }
             }
             else

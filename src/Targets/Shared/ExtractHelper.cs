@@ -21,6 +21,7 @@ namespace VallaVio.Targets.Shared
       byte[] buffer = new byte[IO_BUFFER_SIZE];
 
       bool ioerror = false;
+      bool complete = false;
 
       try
       {
@@ -82,7 +83,8 @@ namespace VallaVio.Targets.Shared
               readBytes = -1;
               readBytes = input.Read(buffer, 0, IO_BUFFER_SIZE);
 
-              // A cancel also ends the loop without error, so the partial file keeps its metadata.
+              // A cancel also ends the loop without error; the check after the retry loop tells it
+              // from the end of the data.
               if (core.IsCanceled(true) || readBytes == 0)
                 break;
 
@@ -112,6 +114,8 @@ namespace VallaVio.Targets.Shared
           }
         }
         while (ioerror);
+
+        complete = !core.IsCanceled(false);
       }
       finally
       {
@@ -122,9 +126,9 @@ namespace VallaVio.Targets.Shared
         {
           fs.Dispose();
 
-          // A failed or abandoned copy leaves no partial file; on success the timestamp and
-          // attributes are copied from the package entry.
-          if (ioerror)
+          // A failed, canceled or abandoned copy leaves no partial file; on success the timestamp
+          // and attributes are copied from the package entry.
+          if (!complete)
             File.Delete(fs.Name);
           else
           {

@@ -154,12 +154,13 @@ namespace VallaVio.Targets.Shared
         return false;
       }
 
+      // An escaped separator belongs to the item, so the bounds pass over it.
       tokenStart = pos;
-      while (tokenStart > 0 && str[tokenStart - 1] != SEPARATOR)
+      while (tokenStart > 0 && (str[tokenStart - 1] != SEPARATOR || (tokenStart > 1 && str[tokenStart - 2] == '\\')))
         tokenStart--;
 
       tokenEnd = pos + value.Length;
-      while (tokenEnd < str.Length && str[tokenEnd] != SEPARATOR)
+      while (tokenEnd < str.Length && (str[tokenEnd] != SEPARATOR || str[tokenEnd - 1] == '\\'))
         tokenEnd++;
 
       return true;

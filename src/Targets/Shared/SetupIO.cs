@@ -235,6 +235,8 @@ namespace VallaVio.Targets.Shared
       if (String.Equals(target, GetCurrentExecutablePath(), StringComparison.InvariantCultureIgnoreCase)) return;
 
       ExtractHelper.ExtractFileCarefully(file, target, ui, core);
+      // A canceled extraction leaves no file, so there is nothing to log.
+      if (!File.Exists(target)) return;
 
       if (tag == null) tag = file.Tag;
       PerformFileAction(target, flags, tag);

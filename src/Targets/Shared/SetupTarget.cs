@@ -138,8 +138,12 @@ namespace VallaVio.Targets.Shared
         if (ch == '{')
         {
           sb.Append('{');
-          if (i++ >= text.Length)
+          // A '{' that ends the text is literal as well.
+          if (++i >= text.Length)
+          {
+            sb.Append('{');
             break;
+          }
 
           ch = text[i];
           // Anything other than a digit after '{' is treated as literal text, so the brace is

@@ -165,6 +165,8 @@ namespace VallaVio.Targets.Shared
               else
                 throw;
             }
+            else // input error: counted and asked about as a dropped connection, then resumed
+              HandleWebException(e as WebException ?? new WebException(e.Message, e, WebExceptionStatus.ReceiveFailure, null), settings.UI, ref tryNum, settings.CountTries);
           }
         }
 

@@ -546,8 +546,14 @@ namespace VallaVio.Targets.Shared.Core
       if (stream == null)
         throw new InvalidOperationException("Failed to load resource: " + path);
 
-      PreloadNativeLib(stream, settings.LibName);
-      stream.Close();
+      try
+      {
+        PreloadNativeLib(stream, settings.LibName);
+      }
+      finally
+      {
+        stream.Close();
+      }
     }
 
     public string LicenseText
@@ -847,15 +853,14 @@ namespace VallaVio.Targets.Shared.Core
 
     protected virtual void OnShutdownSelfDelete(bool runFromNonOriginal)
     {
-      // On success with ~doSelfDelete set, a temp copy deletes only its own file, and the original
-      // schedules its own deletion. A temp copy is always removed.
+      // On success with ~doSelfDelete set, the running file schedules its own deletion, and a temp
+      // copy also deletes the original, which has exited. A temp copy is always removed.
       if (Result == SetupResult.Success
           && this.GetVariable("~doSelfDelete", bool.Parse, false))
       {
-        if (!runFromNonOriginal)
-          SetupTarget.DoSelfDelete(this);
-        else
-          File.Delete(IO.GetCurrentExecutablePath());
+        SetupTarget.DoSelfDelete(this);
+        if (runFromNonOriginal)
+          File.Delete(vars.Variables["~startupPath"]);
       }
       else if (runFromNonOriginal)
         SetupTarget.DoSelfDelete(this);

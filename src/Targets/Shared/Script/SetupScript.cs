@@ -117,6 +117,7 @@ namespace VallaVio.Targets.Shared.Script {
                       }
               }
 
+          bool rolledBack = false;
           try {
               // Second pass rechecks the conditions, because earlier tasks can change variables.
               // Weights of tasks that became skipped are taken off the total, and newly enabled
@@ -172,6 +173,7 @@ namespace VallaVio.Targets.Shared.Script {
                       // Cancel rolls back and returns without throwing; a failed task throws
                       // instead, and the catch below rolls back and rethrows.
                       if (core.IsCanceled(true)) {
+                        rolledBack = true;
                         ExecuteRollback();
                         return;
                       }
@@ -184,7 +186,9 @@ namespace VallaVio.Targets.Shared.Script {
                   }
               }
           } catch (Exception) {
-              ExecuteRollback();
+              // A rollback that threw after a cancel is not run a second time.
+              if (!rolledBack)
+                  ExecuteRollback();
               throw;
           }
       }

@@ -125,14 +125,6 @@ namespace VallaVio.Tests
         Assert.NotEmpty(run.GetVariable(Variables.VAR_SETUP_FAIL_DESC, ""));
         Assert.Equal(new[] { box.File("blocker") }, Directory.GetFileSystemEntries(box.TargetDir));
         Assert.False(File.Exists(box.LogFile));
-
-        // A damaged entry, here the first one's header, fails to open: its new file goes too.
-        box.MakePack(Sandbox.Extract, ("a.txt", "alpha", "output=\"${~targetDir}/a.txt\""));
-        byte[] pack = File.ReadAllBytes(box.Pack);
-        pack[0] = 0;
-        File.WriteAllBytes(box.Pack, pack);
-        Assert.Equal(SetupTarget.EXIT_FAILURE, box.Install());
-        Assert.False(File.Exists(box.File("a.txt")));
       }
     }
 

@@ -53,7 +53,7 @@ namespace VallaVio.Targets.Shared
 
     public CommandLineBuilder AddArg(string name, string value = null)
     {
-      args[CommandLineParser.PREFIX2 + name] = value;
+      args[CommandLineParser.ALT_PREFIX + name] = value;
       return this;
     }
 

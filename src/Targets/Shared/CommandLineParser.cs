@@ -11,7 +11,7 @@ namespace VallaVio.Targets.Shared
   internal class CommandLineParser
   {
     public const string PREFIX = "-";
-    public const string PREFIX2 = "/";
+    public const string ALT_PREFIX = "/";
     public const string VAR_PREFIX = "--";
 
     private Dictionary<string, string> args = new Dictionary<string, string>();
@@ -30,7 +30,7 @@ namespace VallaVio.Targets.Shared
         // VAR_PREFIX is tested first because "--x" also starts with PREFIX.
         if (commandline[i].StartsWith(VAR_PREFIX))
           newVar = commandline[i].Substring(VAR_PREFIX.Length);
-        else if (commandline[i].StartsWith(PREFIX) || commandline[i].StartsWith(PREFIX2))
+        else if (commandline[i].StartsWith(PREFIX) || commandline[i].StartsWith(ALT_PREFIX))
           newArg = commandline[i].Substring(PREFIX.Length);
 
         if (lastVarName != null)

@@ -175,7 +175,7 @@ namespace VallaVio.Targets.Shared
       if (String.IsNullOrEmpty(source)) yield break;
 
       int prev = 0;
-      int result = 0;
+      int start = 0;
 
       int index;
       do
@@ -190,12 +190,12 @@ namespace VallaVio.Targets.Shared
         }
 
         if (index == -1) index = source.Length;
-        string variable = UnnormalizeValue(source.Substring(result, index - result));
+        string item = UnnormalizeValue(source.Substring(start, index - start));
 
-        yield return variable;
+        yield return item;
 
         prev = index + 1;
-        result = index + 1;
+        start = index + 1;
       } while (index < source.Length);
     }
 

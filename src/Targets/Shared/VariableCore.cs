@@ -277,13 +277,13 @@ namespace VallaVio.Targets.Shared
           break;
         }
 
-        int end1 = 0;
+        int nameLengthAdjust = 0;
         bool ignoreMissing;
         // A trailing '?' marks the variable as optional: "${name?}" looks up "name" and disappears
         // if it is missing, while a missing "${name}" is kept literally.
         if (str[end - 1] == '?')
         {
-          end1 = -1;
+          nameLengthAdjust = -1;
           ignoreMissing = true;
         }
         else
@@ -292,7 +292,7 @@ namespace VallaVio.Targets.Shared
         context.StringBuilder.Append(str, cursor, index - cursor);
 
         index += 2;
-        string name = str.Substring(index, end - index + end1);
+        string name = str.Substring(index, end - index + nameLengthAdjust);
 
         string replace;
         if (!context.RecursionTree.Contains(name) && context.TryGetValue(name, out replace))

@@ -16,8 +16,8 @@ namespace VallaVio.WPF.InstallerRunner
     /// Warning-titled messages ask the user and allow continuing. Error-titled messages are shown
     /// and then stop the Next step.
     /// </summary>
-    public static readonly string DesdDirWarningTitle = "Wpf.DestDir.Warning";
-    public static readonly string DesdDirErrorTitle = "Wpf.DestDir.Error";
+    public static readonly string DestDirWarningTitle = "Wpf.DestDir.Warning";
+    public static readonly string DestDirErrorTitle = "Wpf.DestDir.Error";
     /// <summary>
     /// Argument names substituted into the destination-folder messages. .space, .required and
     /// .delta are filled only for the no-free-space message. The rest take .target.

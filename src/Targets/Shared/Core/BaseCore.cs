@@ -42,7 +42,7 @@ namespace VallaVio.Targets.Shared.Core
     private readonly ManualResetEvent suspendEvent = new ManualResetEvent(true);
     private volatile SetupResult setupResult;
 
-    private List<ProcessVisualInfo> processsToBeClosed;
+    private List<ProcessVisualInfo> processesToBeClosed;
     private string licenseText;
 
     private readonly SetupStage startStage = (SetupStage) (-1);
@@ -175,7 +175,7 @@ namespace VallaVio.Targets.Shared.Core
 
     #endregion
 
-    #region Drived
+    #region Derived
 
     public virtual PreTaskExecutionSettings OnPreTaskExecuted()
     {
@@ -319,7 +319,7 @@ namespace VallaVio.Targets.Shared.Core
             filesList.Add(lockFilesList[i].Filename);
       }
 
-      processsToBeClosed.Clear();
+      processesToBeClosed.Clear();
       // A Win32Exception while querying locks is treated as no locking processes rather than as a
       // failure.
       if (!SetupTarget.CheckDebugFlags(Debug.DebugFlags.SuppressBusyFiles))
@@ -332,7 +332,7 @@ namespace VallaVio.Targets.Shared.Core
 
         try
         {
-          processsToBeClosed.AddRange(SetupHelpers.GetProcessVisualInfoList(restartManager.EnumerateLockingProcesses()));
+          processesToBeClosed.AddRange(SetupHelpers.GetProcessVisualInfoList(restartManager.EnumerateLockingProcesses()));
         }
         catch (Win32Exception)
         {
@@ -458,11 +458,11 @@ namespace VallaVio.Targets.Shared.Core
     public IEnumerable<ProcessVisualInfo> GetProcessesToBeClosed()
     {
       // The list is non-null only between OpenPackage and the end of FilesInUse.
-      if (processsToBeClosed == null)
+      if (processesToBeClosed == null)
         throw new InvalidOperationException("GetProcessesToBeClosed should be called only at FilesInUse stage.");
 
       UpdateFilesInUse();
-      return processsToBeClosed;
+      return processesToBeClosed;
     }
 
     public SetupResult Result
@@ -596,12 +596,12 @@ namespace VallaVio.Targets.Shared.Core
 
     protected virtual int InitTryAwaitProcess()
     {
-      string str;
-      if (TryGetVariable("pid", out str))
+      string pid;
+      if (TryGetVariable("pid", out pid))
       {
         try
         {
-          var process = Process.GetProcessById(int.Parse(str));
+          var process = Process.GetProcessById(int.Parse(pid));
           // Waits up to 60 seconds for the launching process to exit before continuing. A bad pid
           // or a process that has already exited is ignored by the catch.
           if (!process.WaitForExit(60000))
@@ -627,19 +627,19 @@ namespace VallaVio.Targets.Shared.Core
       if (this.GetVariable("ignoreDuplicateCheck", bool.Parse, false)) return 0;
 
       singleInstanceMutex = new Mutex(true, "4DD8F0E6-D638-47D6-BE70-79B9B77C2CDC");
-      bool hasHandle = false;
+      bool heldElsewhere = false;
       try
       {
         // The mutex is created with initial ownership, so this wait gets ownership when no other
         // instance holds it. A false return means the wait timed out after 5 seconds while another
         // instance held it. An abandoned mutex counts as acquired.
-        hasHandle = !singleInstanceMutex.WaitOne(TimeSpan.FromSeconds(5), true);
+        heldElsewhere = !singleInstanceMutex.WaitOne(TimeSpan.FromSeconds(5), true);
       }
       catch (AbandonedMutexException)
       {
       }
 
-      if (hasHandle)
+      if (heldElsewhere)
       {
         ui.ShowMessage("Common.Error.SingleInstance.Title", "Common.Error.SingleInstance.Text",
                        MessageBoxIcon.Error);
@@ -654,15 +654,15 @@ namespace VallaVio.Targets.Shared.Core
 
     protected virtual int InitLoadMetadata()
     {
-      bool flag;
-      bool.TryParse(GetVariable("ignoreVersionCheck", "False"), out flag);
+      bool ignoreVersionCheck;
+      bool.TryParse(GetVariable("ignoreVersionCheck", "False"), out ignoreVersionCheck);
 
       bool loadedLogs = false;
 
       // Metadata loading is skipped when ignoreVersionCheck parses as true; an unparsable value
       // counts as false. Logs count as not loaded, and the failure hook decides whether that
       // aborts with code 2.
-      if (!flag)
+      if (!ignoreVersionCheck)
       {
         loadedLogs = setupLogSaveloader.LoadSetupLogs(this);
         SetupTarget.WriteVariables(vars.Variables);
@@ -1096,7 +1096,7 @@ namespace VallaVio.Targets.Shared.Core
 
         // Creating the list here marks that the FilesInUse check has started;
         // GetProcessesToBeClosed throws while it is null.
-        core.processsToBeClosed = new List<ProcessVisualInfo>();
+        core.processesToBeClosed = new List<ProcessVisualInfo>();
         // The lock check runs straight away, so the FilesInUse stage is only reported when some
         // process actually holds a file.
         return OnStageFilesInUse();
@@ -1105,12 +1105,12 @@ namespace VallaVio.Targets.Shared.Core
       private SetupStage OnStageFilesInUse()
       {
         core.UpdateFilesInUse();
-        if (core.processsToBeClosed.Count > 0)
+        if (core.processesToBeClosed.Count > 0)
           return SetupStage.FilesInUse;
 
         // Resetting to null makes later calls to GetProcessesToBeClosed throw, since the stage is
         // over.
-        core.processsToBeClosed = null;
+        core.processesToBeClosed = null;
         return SetupStage.PreAction;
       }
 

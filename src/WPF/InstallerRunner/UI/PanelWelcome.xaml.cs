@@ -26,14 +26,14 @@ namespace VallaVio.WPF.InstallerRunner.UI
       string origPath = model.TargetDir;
       // Only the parent folder is browsed. The last folder name is kept and appended again, so
       // C:\Apps\Tool browsed to D:\Soft becomes D:\Soft\Tool.
-      string path = Path.GetFileName(origPath);
+      string folderName = Path.GetFileName(origPath);
       dialog.SelectedPath = Path.GetDirectoryName(origPath);
 
       // Cancelling leaves TargetDir unchanged.
       if(dialog.ShowDialog() != DialogResult.OK)
         return;
 
-      model.TargetDir = Path.Combine(dialog.SelectedPath, path);
+      model.TargetDir = Path.Combine(dialog.SelectedPath, folderName);
     }
 
     #endregion

@@ -103,35 +103,35 @@ namespace VallaVio.WPF.InstallerRunner.ViewModel
           case DirectoryCheckError.AlreadyExists:
             // An existing folder is expected when a version is already installed, so no warning is
             // shown then.
-            if(!HasInstalledVersion && !ShowMessageAsk(StringIdConsts.DesdDirWarningTitle, core.Strings.GetString(StringIdConsts.DestDirExists, new Local(StringIdConsts.DestDirTargetArg, state.ErrorTarget)), MessageBoxIcon.Warning))
+            if(!HasInstalledVersion && !ShowMessageAsk(StringIdConsts.DestDirWarningTitle, core.Strings.GetString(StringIdConsts.DestDirExists, new Local(StringIdConsts.DestDirTargetArg, state.ErrorTarget)), MessageBoxIcon.Warning))
               return;
             break;
           case DirectoryCheckError.SystemDirectory:
-            if(!ShowMessageAsk(StringIdConsts.DesdDirWarningTitle, core.Strings.GetString(StringIdConsts.DestDirSystem, new Local(StringIdConsts.DestDirTargetArg, state.ErrorTarget)), MessageBoxIcon.Warning))
+            if(!ShowMessageAsk(StringIdConsts.DestDirWarningTitle, core.Strings.GetString(StringIdConsts.DestDirSystem, new Local(StringIdConsts.DestDirTargetArg, state.ErrorTarget)), MessageBoxIcon.Warning))
               return;
             break;
           case DirectoryCheckError.DriveRemoveable:
-            if(!ShowMessageAsk(StringIdConsts.DesdDirWarningTitle, core.Strings.GetString(StringIdConsts.DestDirRemovable, new Local(StringIdConsts.DestDirTargetArg, state.ErrorTarget)), MessageBoxIcon.Warning))
+            if(!ShowMessageAsk(StringIdConsts.DestDirWarningTitle, core.Strings.GetString(StringIdConsts.DestDirRemovable, new Local(StringIdConsts.DestDirTargetArg, state.ErrorTarget)), MessageBoxIcon.Warning))
               return;
             break;
           case DirectoryCheckError.DriveCDRom:
-            ShowMessage(StringIdConsts.DesdDirErrorTitle, core.Strings.GetString(StringIdConsts.DestDirCdRom, new Local(StringIdConsts.DestDirTargetArg, state.ErrorTarget)), MessageBoxIcon.Error);
+            ShowMessage(StringIdConsts.DestDirErrorTitle, core.Strings.GetString(StringIdConsts.DestDirCdRom, new Local(StringIdConsts.DestDirTargetArg, state.ErrorTarget)), MessageBoxIcon.Error);
             return;
           case DirectoryCheckError.InvalidDrive:
-            ShowMessage(StringIdConsts.DesdDirErrorTitle, core.Strings.GetString(StringIdConsts.DestDirInvalidDrive, new Local(StringIdConsts.DestDirTargetArg, state.ErrorTarget)), MessageBoxIcon.Error);
+            ShowMessage(StringIdConsts.DestDirErrorTitle, core.Strings.GetString(StringIdConsts.DestDirInvalidDrive, new Local(StringIdConsts.DestDirTargetArg, state.ErrorTarget)), MessageBoxIcon.Error);
             return;
           case DirectoryCheckError.InvalidPath:
-            ShowMessage(StringIdConsts.DesdDirErrorTitle, core.Strings.GetString(StringIdConsts.DestDirInvalidPath, new Local(StringIdConsts.DestDirTargetArg, state.ErrorTarget)), MessageBoxIcon.Error);
+            ShowMessage(StringIdConsts.DestDirErrorTitle, core.Strings.GetString(StringIdConsts.DestDirInvalidPath, new Local(StringIdConsts.DestDirTargetArg, state.ErrorTarget)), MessageBoxIcon.Error);
             return;
           case DirectoryCheckError.DriveNotReady:
-            ShowMessage(StringIdConsts.DesdDirErrorTitle, core.Strings.GetString(StringIdConsts.DestDirDriveNotReady, new Local(StringIdConsts.DestDirTargetArg, state.ErrorTarget)), MessageBoxIcon.Error);
+            ShowMessage(StringIdConsts.DestDirErrorTitle, core.Strings.GetString(StringIdConsts.DestDirDriveNotReady, new Local(StringIdConsts.DestDirTargetArg, state.ErrorTarget)), MessageBoxIcon.Error);
             return;
           case DirectoryCheckError.InsufficientAccess:
-            ShowMessage(StringIdConsts.DesdDirErrorTitle, core.Strings.GetString(StringIdConsts.DestDirNoPermissions, new Local(StringIdConsts.DestDirTargetArg, state.ErrorTarget)), MessageBoxIcon.Error);
+            ShowMessage(StringIdConsts.DestDirErrorTitle, core.Strings.GetString(StringIdConsts.DestDirNoPermissions, new Local(StringIdConsts.DestDirTargetArg, state.ErrorTarget)), MessageBoxIcon.Error);
             return;
           case DirectoryCheckError.InsufficientSpace:
             ShowMessage(
-              StringIdConsts.DesdDirErrorTitle, core.Strings.GetString(StringIdConsts.DestDirNoFreeSpace, 
+              StringIdConsts.DestDirErrorTitle, core.Strings.GetString(StringIdConsts.DestDirNoFreeSpace, 
                 new Local(StringIdConsts.DestDirTargetArg, state.ErrorTarget), 
                 new Local(StringIdConsts.DestDirAvailableArg, SetupHelpers.FormatByteSize(state.SizeAvailable)), 
                 new Local(StringIdConsts.DestDirRequiredArg, SetupHelpers.FormatByteSize(state.SizeRequired)), 

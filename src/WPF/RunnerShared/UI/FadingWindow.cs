@@ -11,8 +11,8 @@ namespace VallaVio.WPF.RunnerShared.UI
   /// </summary>
   class FadingWindow: Window
   {
-    Duration duration = TimeSpan.FromSeconds(0.15);
-    Duration duration2 = TimeSpan.FromSeconds(0.08);
+    Duration fadeDuration = TimeSpan.FromSeconds(0.15);
+    Duration scaleDuration = TimeSpan.FromSeconds(0.08);
 
     enum FadeOutState
     {
@@ -36,10 +36,10 @@ namespace VallaVio.WPF.RunnerShared.UI
         CenterY = Height / 2
       };
 
-      BeginAnimation(OpacityProperty, new DoubleAnimation(0, 1, duration));
+      BeginAnimation(OpacityProperty, new DoubleAnimation(0, 1, fadeDuration));
       // The scale runs for 0.08 s, shorter than the 0.15 s fade.
-      RenderTransform.BeginAnimation(ScaleTransform.ScaleXProperty, new DoubleAnimation(0.9, 1, duration2));
-      RenderTransform.BeginAnimation(ScaleTransform.ScaleYProperty, new DoubleAnimation(0.9, 1, duration2));
+      RenderTransform.BeginAnimation(ScaleTransform.ScaleXProperty, new DoubleAnimation(0.9, 1, scaleDuration));
+      RenderTransform.BeginAnimation(ScaleTransform.ScaleYProperty, new DoubleAnimation(0.9, 1, scaleDuration));
 
     }
 
@@ -65,12 +65,12 @@ namespace VallaVio.WPF.RunnerShared.UI
 
       fadeOutState = FadeOutState.Running;
 
-      DoubleAnimation animation = new DoubleAnimation(1, 0, duration);
+      DoubleAnimation animation = new DoubleAnimation(1, 0, fadeDuration);
       animation.Completed += Animation_Completed;
       BeginAnimation(OpacityProperty, animation);
 
-      RenderTransform.BeginAnimation(ScaleTransform.ScaleXProperty, new DoubleAnimation(1, 0.9, duration2));
-      RenderTransform.BeginAnimation(ScaleTransform.ScaleYProperty, new DoubleAnimation(1, 0.9, duration2));
+      RenderTransform.BeginAnimation(ScaleTransform.ScaleXProperty, new DoubleAnimation(1, 0.9, scaleDuration));
+      RenderTransform.BeginAnimation(ScaleTransform.ScaleYProperty, new DoubleAnimation(1, 0.9, scaleDuration));
     }
 
     void Animation_Completed(object sender, EventArgs eventArgs)

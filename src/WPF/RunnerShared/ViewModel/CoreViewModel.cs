@@ -160,7 +160,7 @@ namespace VallaVio.WPF.RunnerShared.ViewModel
           ThreadPool.QueueUserWorkItem(GoCycle);
     }
 
-    void GoCycle(object a)
+    void GoCycle(object state)
     {
       // Counted before any stage runs, so a GoCycle() call made during a stage signals this worker
       // instead of queueing a second one.

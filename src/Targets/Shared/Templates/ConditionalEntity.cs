@@ -4,12 +4,12 @@ namespace VallaVio.Targets.Shared.Templates
 {
   public class ConditionalEntity
   {
-    public struct TokenReslover
+    public struct TokenResolver
     {
       private readonly IVariableTranslator variables;
       private readonly Local[] locals;
 
-      public TokenReslover(IVariableTranslator variables, Local[] locals)
+      public TokenResolver(IVariableTranslator variables, Local[] locals)
       {
         this.variables = variables;
         this.locals = locals;
@@ -57,7 +57,7 @@ namespace VallaVio.Targets.Shared.Templates
       if (string.IsNullOrWhiteSpace(expression))
         return true;
 
-      return Evaluator.EvaluateExpression(expression, new TokenReslover(variables, locals).ResolveToken);
+      return Evaluator.EvaluateExpression(expression, new TokenResolver(variables, locals).ResolveToken);
     }
   }
 }

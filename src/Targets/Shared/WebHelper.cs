@@ -23,7 +23,7 @@ namespace VallaVio.Targets.Shared
     public const int DEFAULT_CONNECTION_TIMEOUT = 15000;
     public const int DEFAULT_IO_TIMEOUT = 15000;
 
-    private static byte[] buffer = new byte[256 << 10];
+    private static byte[] buffer = new byte[SetupHelpers.IO_BUFFER_SIZE];
 
     public static string DownloadString(string url)
     {

@@ -409,23 +409,23 @@ namespace VallaVio.Targets.Shared.Core
       {
         case SetupResult.Cancel:
           DoStatisticsEvent(StatisticsEvent.Cancel);
-          result = 1;
+          result = SetupTarget.EXIT_CANCEL;
           break;
         case SetupResult.NotNeeded:
           DoStatisticsEvent(StatisticsEvent.NotNeeded);
-          result = 7;
+          result = SetupTarget.EXIT_NOT_NEEDED;
           break;
         case SetupResult.Restart:
-          result = 0;
+          result = SetupTarget.EXIT_OK;
           break;
         case SetupResult.DependenciesFailed:
         case SetupResult.Failure:
           DoStatisticsEvent(StatisticsEvent.Failure);
-          result = 2;
+          result = SetupTarget.EXIT_FAILURE;
           break;
         default:
           DoStatisticsEvent(StatisticsEvent.Finish);
-          result = 0;
+          result = SetupTarget.EXIT_OK;
 
           script.ExecutePostTasks();
 
@@ -604,13 +604,13 @@ namespace VallaVio.Targets.Shared.Core
           var process = Process.GetProcessById(int.Parse(pid));
           // Waits up to 60 seconds for the launching process to exit before continuing. A bad pid
           // or a process that has already exited is ignored by the catch.
-          if (!process.WaitForExit(60000))
+          if (!process.WaitForExit(SetupTarget.PROCESS_EXIT_WAIT_TIME))
           {
             ui.ShowMessage("Common.Error.WaitFailed.Title",
                            GetString("Common.Error.WaitFailed.Text",
                                      new Local(".name", new ProcessVisualInfo(process, false).Title)),
                            MessageBoxIcon.Error);
-            return 2;
+            return SetupTarget.EXIT_FAILURE;
           }
           // The pid is removed so it is not passed on again or saved with the setup logs.
           vars.Variables.Remove("pid");
@@ -646,7 +646,7 @@ namespace VallaVio.Targets.Shared.Core
         // The mutex is dropped without being released, so Dispose does not call ReleaseMutex on a
         // mutex this process does not own.
         singleInstanceMutex = null;
-        return 6;
+        return SetupTarget.EXIT_DUPLICATE;
       }
 
       return 0;
@@ -670,7 +670,7 @@ namespace VallaVio.Targets.Shared.Core
 
       if (!loadedLogs)
       {
-        if (OnReadInstallationLogsFailure()) return 2;
+        if (OnReadInstallationLogsFailure()) return SetupTarget.EXIT_FAILURE;
       }
 
       return 0;
@@ -701,7 +701,7 @@ namespace VallaVio.Targets.Shared.Core
           ui.ShowMessage("Common.Error.Volatile.Title",
                          GetString("Common.Error.Volatile.Text", new Local(".message", e.Message)),
                          MessageBoxIcon.Error);
-          return 2;
+          return SetupTarget.EXIT_FAILURE;
         }
 
         var startInfo = new ProcessStartInfo(path)
@@ -719,7 +719,7 @@ namespace VallaVio.Targets.Shared.Core
         Process.Start(startInfo);
         // Exit code 5 tells the caller that a copy took over. Initialize returns it without
         // OnInitFailed, so the original executable is not self-deleted.
-        return 5;
+        return SetupTarget.EXIT_VOLATILE;
       }
       return 0;
     }

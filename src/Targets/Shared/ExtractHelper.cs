@@ -40,7 +40,7 @@ namespace VallaVio.Targets.Shared
               fs = new FileStream(targetPath, FileMode.Create);
 
               // Preallocation is only an optimisation; failure here is ignored.
-              try { fs.SetLength((long)file.UncompressedLength); }
+              try { fs.SetLength(file.UncompressedLength); }
               catch { }
 
               break;
@@ -161,9 +161,8 @@ namespace VallaVio.Targets.Shared
       {
         core.Bundle.ReopenPackage();
       }
-      catch (Exception e1)
+      catch (Exception)
       {
-        e = e1;
         // A failed reopen returns without throwing, so the caller's loop retries with the old file
         // object.
         return;

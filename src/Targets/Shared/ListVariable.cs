@@ -123,9 +123,7 @@ namespace VallaVio.Targets.Shared
       string variable;
       if (!variables.TryGetVariable(variableName, out variable, false)) return;
 
-      variable = RemoveValueExact(variable, value);
-      // variable is already one string here, so the Join stores it as it is.
-      variables.SetVariable(variableName, String.Join(SEPARATOR_STR, variable));
+      variables.SetVariable(variableName, RemoveValueExact(variable, value));
     }
 
     public void RemoveAll(string value)
@@ -135,8 +133,7 @@ namespace VallaVio.Targets.Shared
       string variable;
       if (!variables.TryGetVariable(variableName, out variable, false)) return;
 
-      variable = RemoveAllValues(variable, value);
-      variables.SetVariable(variableName, String.Join(SEPARATOR_STR, variable));
+      variables.SetVariable(variableName, RemoveAllValues(variable, value));
     }
 
     /// <summary>

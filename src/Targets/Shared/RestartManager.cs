@@ -62,8 +62,7 @@ namespace VallaVio.Targets.Shared
 
     public RestartManager()
     {
-      Guid guid = Guid.NewGuid();
-      key = guid.ToString();
+      key = Guid.NewGuid().ToString();
 
       int res = RmStartSession(out handle, 0, key);
       if (res != 0)

@@ -214,7 +214,7 @@ namespace VallaVio.Targets.Shared
     {
       if (max == -1)
       {
-        onProgress.Invoke(new ProgressData("Common.WebHelper.Header", (string)null));
+        onProgress.Invoke(new ProgressData("Common.WebHelper.Header", null));
         return;
       }
 

@@ -19,7 +19,7 @@ namespace VallaVio.Targets.Shared.Templates
         if (customRollbackTasks == null)
           customRollbackTasks = new List<ISetupTask>();
 
-        customRollbackTasks.Add((ISetupTask)SetupMetatask.CreateTask((XmlElement)node, args));
+        customRollbackTasks.Add(SetupMetatask.CreateTask((XmlElement)node, args));
       }
     }
 

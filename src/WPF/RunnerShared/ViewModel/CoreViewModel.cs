@@ -90,7 +90,7 @@ namespace VallaVio.WPF.RunnerShared.ViewModel
     public virtual void LoadSettings(System.Xml.XmlElement element)
     {
       // converting the color
-      var accentColor = (Color) ColorConverter.ConvertFromString(SetupHelpers.GetAttributeRequired(element, "accent"))!;
+      var accentColor = (Color) ColorConverter.ConvertFromString(SetupHelpers.GetAttributeRequired(element, "accent"));
       Application.Current.Resources["BrushAccent"] = new SolidColorBrush(accentColor);
 
       // iterating through entries
@@ -399,7 +399,7 @@ namespace VallaVio.WPF.RunnerShared.ViewModel
     /// <summary>
     /// Parsed with bool.Parse, so the variable is expected to hold "True" or "False".
     /// </summary>
-    public bool IsAuto => core.GetVariable(VAR_AUTO, bool.Parse)!;
+    public bool IsAuto => core.GetVariable(VAR_AUTO, bool.Parse);
 
     public string XButtonTooltip => core.Strings.GetString(stage == SetupStage.Finish ? StringIdConsts.ButtonXTipFinish : StringIdConsts.ButtonXTip);
 

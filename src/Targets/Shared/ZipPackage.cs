@@ -96,7 +96,7 @@ namespace VallaVio.Targets.Shared
       {
         OutputPath = el.GetAttributeOptional("output");
         Expression = el.GetAttributeOptional("condition");
-        FileFlags = el.GetAttributeOptional("flags", value => (FileFlags) Enum.Parse(typeof(FileFlags), value));
+        FileFlags = el.GetAttributeOptionalEnum<FileFlags>("flags");
         Tag = el.GetAttributeOptional("tag");
         MD5 = el.GetAttributeOptional("md5", ParseHex);
       }
